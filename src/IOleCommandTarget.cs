@@ -2,9 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-using SHDocVw;                      //reference C:\Windows\system32\shdocvw.dll
-using mshtml;                      //reference C:\Windows\ie7\mshtml.dll
-
 /// <summary>
 /// COM binds this interface by its GUID and vtable order, so the GUID, method order and signatures
 /// must not change.

@@ -12,6 +12,14 @@ public struct OLECMD
     public uint cmdf;
 }
 
+public struct OLECMDTEXT
+{
+    public uint cmdtextf;
+    public uint cwActual;
+    public uint cwBuf;
+    public char rgwz;
+}
+
 public struct DBSession
 {
     public Int16 spid;

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using VistaDB.Provider;
 using System.Text;
 using System.Collections;
+using FenneTro;
 
 internal class VistaEngine : IDbEngine
 {
@@ -483,9 +484,9 @@ internal class VistaEngine : IDbEngine
                 string pFile = Path.GetDirectoryName(sFile);
                 // Guards against a directory that already ends in a separator, such as a drive
                 // root, so it is not doubled.
-                if (!pFile.EndsWith("\\"))
+                if (!pFile.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    pFile = pFile + "\\";
+                    pFile = pFile + Path.DirectorySeparatorChar;
                 }
 
                 pFile = pFile + sPicture + nUserID.ToString() + Path.GetExtension(sFile);
@@ -843,9 +844,9 @@ internal class VistaEngine : IDbEngine
 
         // LOCATE THE USER DATABASE FILE
         string pFile = Path.GetDirectoryName(sFile);
-        if (!pFile.EndsWith("\\"))
+        if (!pFile.EndsWith(Path.DirectorySeparatorChar.ToString()))
         {
-            pFile = pFile + "\\";
+            pFile = pFile + Path.DirectorySeparatorChar;
         }
 
         pFile = pFile + sPicture + lResult.ToString() + Path.GetExtension(sFile);

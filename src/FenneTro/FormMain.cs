@@ -63,6 +63,14 @@ namespace FenneTro
 			MessageBox.Show( sSource + ": " + sMsg, "RALVAVAN Account Management", MessageBoxButtons.OK, MessageBoxIcon.Error );
 		}
 
+		/// <summary>
+		/// Tells the user why a dialog refused what was typed; nothing is logged.
+		/// </summary>
+		static public void WarningMessage( string sMsg )
+		{
+			MessageBox.Show( sMsg, "RALVAVAN Account Management", MessageBoxButtons.OK, MessageBoxIcon.Warning );
+		}
+
 		#endregion Msg
       #region Public Helper Functions
 		/// <summary>
@@ -188,7 +196,7 @@ namespace FenneTro
 					}
 					if ( ! bIsKilled )
 					{
-						Logger.Instance.Write( LogEventType.Error, "KillSessions: Can't kill session " + s.spid.ToString() + " for database " + db );
+						Logger.Instance.Write( LogEventType.SingleError, "KillSessions: Can't kill session " + s.spid.ToString() + " for database " + db );
 						continue;
 					}
 					else
@@ -799,6 +807,7 @@ namespace FenneTro
 			}
 			database		= lstSQL[selLine];
 			sDescription	= lstSQL[selLine].GetDescription();
+			settings.sSQLPath	= sDescription;
 			switch ( sDescription.ToLower() )
 			{
 				case "sql2000": bIsPwd = true; break;

@@ -1,0 +1,18 @@
+CREATE TABLE [UserTable]
+(
+[UserID] BIGINT NOT NULL IDENTITY (1, 1) PRIMARY KEY,
+[FirstName] NVARCHAR (255),
+[LastName] NVARCHAR (255),
+[Email] NVARCHAR (255) NOT NULL,
+[Password] NVARCHAR (100),
+[Status] INT,
+[TOKEN] NVARCHAR (50),
+[SecretToken] NVARCHAR (50)
+);
+go
+CREATE TABLE [Parameters]
+(
+[Name] NVARCHAR (50) NOT NULL PRIMARY KEY,
+[Value] NVARCHAR (1000)
+);
+go
