@@ -1207,7 +1207,9 @@ namespace FenneTro
 		{
 			string url = sHelpURL;
 
-			Process.Start(new ProcessStartInfo( url ));
+			// Under Mono on Unix, shell execute gives up after trying the address as a program, so the
+			// address goes to xdg-open, the desktop's way of opening it.
+			Process.Start( Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo( "xdg-open", url ) : new ProcessStartInfo( url ) );
 			this.Select();
 			return;
 		}

@@ -13,9 +13,21 @@ namespace FenneTro.enumDb
 	[WebServiceBinding( Name = "ServiceSoap", Namespace = "http://tempuri.org/" )]
 	public class Service : SoapHttpClientProtocol
 	{
+		private static readonly string sUrl;
+
+		/// <summary>
+		/// The address is read before the SOAP classes start: under Mono they put a web
+		/// configuration system in place, which hosts other than FenneTro.exe answer from
+		/// machine.config alone.
+		/// </summary>
+		static Service()
+		{
+			sUrl = ConfigurationManager.AppSettings["FenneTro.enumDb.Service"];
+		}
+
 		public Service()
 		{
-			this.Url = ConfigurationManager.AppSettings["FenneTro.enumDb.Service"];
+			this.Url = sUrl;
 		}
 
 		/// <summary>
