@@ -85,7 +85,7 @@ namespace Pabo.MozBar
 		public ImageList ImageList { get; set; }
 		public Color BorderColor { get; set; }
 		public bool Theme { get; set; }
-		public MozItem SelectedItem { get { return selected; } }
+		internal MozItem SelectedItem { get { return selected; } }
 
 		public void BeginInit() { }
 		public void EndInit() { }

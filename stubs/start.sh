@@ -1,4 +1,3 @@
-#!/usr/bin/env bash
 # Starts FenneTro under Mono with the stand-ins of stubs/ (web service, SQL Server, VistaDB's data) running in the background.
 set -e
 cd "$(dirname "$0")/.."
