@@ -19,6 +19,7 @@ public class StartupTests : IDisposable
 
 	public StartupTests()
 	{
+		Directory.CreateDirectory(Folder);
 		File.Delete(SettingsFile);
 	}
 
@@ -73,7 +74,6 @@ public class StartupTests : IDisposable
 	public void SettingsKeyPicksSqlServerWhichAsksToSetThePasswordBeforeTheLogin()
 	{
 		stand.Serve("vistadb", "sql2005");
-		Directory.CreateDirectory(Folder);
 		File.WriteAllText(SettingsFile, "<configuration><appSettings><add key=\"dummy\" value=\"\" /><add key=\"SQLPath\" value=\"sql2005\" /></appSettings></configuration>");
 		Driver d = new Driver()
 			.Step<FormSetPassword>(f => Driver.Fill(f, "textPassword", "pw", "textConfirm", "pw", "textHint", "h"))
