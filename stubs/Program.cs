@@ -64,9 +64,8 @@ public static class Program
 		using (VistaDBConnection conn = new VistaDBConnection { ConnectionString = connection })
 		{
 			conn.Open();
-			foreach (string batch in Regex.Split(File.ReadAllText(schemaFile), @"^\s*go\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-				if (batch.Trim() != "")
-					new VistaDBCommand(batch, conn).ExecuteNonQuery();
+			foreach (string batch in Dialect.Batches(schemaFile))
+				new VistaDBCommand(batch, conn).ExecuteNonQuery();
 		}
 	}
 }

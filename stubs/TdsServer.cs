@@ -74,9 +74,8 @@ public class TdsServer
 			return;
 		SqliteConnection.CreateFile(DbFile(name));
 		using (SqliteConnection db = Open(name))
-			foreach (string batch in Regex.Split(File.ReadAllText(scriptFile), @"^\s*go\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-				if (batch.Trim() != "")
-					new SqliteCommand(Dialect.Common(batch), db).ExecuteNonQuery();
+			foreach (string batch in Dialect.Batches(scriptFile))
+				new SqliteCommand(Dialect.Common(batch), db).ExecuteNonQuery();
 	}
 
 	private string DbFile(string name)
@@ -196,19 +195,19 @@ public class TdsServer
 	private static void Send(Session s, TdsWriter w)
 	{
 		byte[] data = w.ToArray();
-		for (int pos = 0; pos < data.Length || pos == 0; pos += PacketSize - 8)
+		int pos = 0;
+		do
 		{
 			int len = Math.Min(PacketSize - 8, data.Length - pos);
 			byte[] packet = new byte[len + 8];
 			packet[0] = 0x04;
-			packet[1] = (byte)(pos + len >= data.Length ? 1 : 0);
+			packet[1] = (byte)(pos + len == data.Length ? 1 : 0);
 			packet[2] = (byte)((len + 8) >> 8);
 			packet[3] = (byte)(len + 8);
 			Array.Copy(data, pos, packet, 8, len);
 			s.Stream.Write(packet, 0, packet.Length);
-			if (data.Length == 0)
-				break;
-		}
+			pos += len;
+		} while (pos < data.Length);
 	}
 	#endregion
 

@@ -185,6 +185,16 @@ namespace VistaDB.Provider
 		}
 
 		/// <summary>
+		/// The batches of a script file, each ended by a line holding only "go".
+		/// </summary>
+		public static IEnumerable<string> Batches(string scriptFile)
+		{
+			foreach (string batch in Regex.Split(File.ReadAllText(scriptFile), @"^\s*go\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+				if (batch.Trim() != "")
+					yield return batch;
+		}
+
+		/// <summary>
 		/// VistaDB's own column clauses are dropped: SQLite keeps text as Unicode and has no read-only columns.
 		/// </summary>
 		public static string VistaDB(string sql)
