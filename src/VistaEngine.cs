@@ -367,9 +367,9 @@ internal class VistaEngine : IDbEngine
                     }
 
                     sFileName = sbClean.ToString();
-                    // Quotes left inside the name are doubled before the existence check and
-                    // before the name is stored in sFile.
-                    sFileName = sFileName.Replace("'", "''");
+                    // A quote doubled inside a quoted name stands for one quote, as in the
+                    // connection strings this class writes, so it is read back as one.
+                    sFileName = sFileName.Replace("''", "'");
 
                     if (File.Exists(sFileName))
                     {

@@ -117,7 +117,7 @@ public class MainWindowTests : IDisposable
 			f.Close();
 		}).Run(() => VistaDBTests.List(main).ContextMenu.MenuItems[5].PerformClick());
 		Assert.Equal("Login as Ann Lee <ann@x.org>", title);
-		Assert.Equal("http://localhost/site/login.aspx?EMail=ann@x.org", url);
+		Assert.Equal("http://localhost/site/login.aspx?EMail=ann%40x.org", url);
 		Assert.Empty(d.Messages);
 
 		string record = Path.Combine(stand.Dir, "browsed"), browser = Path.Combine(stand.Dir, "browser.sh");

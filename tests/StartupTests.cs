@@ -87,6 +87,17 @@ public class StartupTests : IDisposable
 	}
 
 	[Theory]
+	[InlineData("<configuration><appSettings><!-- the server used last --><clear /></appSettings></configuration>")]
+	[InlineData("<configuration />")]
+	public void SettingsFileWithoutTheKeyGetsItWithTheServerUsed(string settings)
+	{
+		stand.Serve("vistadb");
+		File.WriteAllText(SettingsFile, settings);
+		Start(new Driver().Step<FormMain>(Close));
+		Assert.Contains("<add key=\"SQLPath\" value=\"vistadb\" />", File.ReadAllText(SettingsFile));
+	}
+
+	[Theory]
 	[InlineData("stopped", "FormMain_Load: Couldn't connect to web service for a list of RALVAVAN Servers")]
 	[InlineData("unreadable", "main: The list of Ralvavan servers can't be read")]
 	[InlineData("down", "main: Ralvavan databases not found!")]

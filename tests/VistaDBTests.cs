@@ -75,6 +75,17 @@ public class VistaDBTests : IDisposable
 	}
 
 	[Fact]
+	public void AddFindsTheMainDatabaseWhenItsPathHoldsAQuote()
+	{
+		string dir = Directory.CreateDirectory(Path.Combine(stand.Dir, "o'brien")).FullName;
+		File.Copy(Path.Combine(stand.Dir, "ralvavan.vdb"), Path.Combine(dir, "ralvavan.vdb"));
+		Assert.True(db.SetConnection("Data Source = '" + Path.Combine(dir, "ralvavan.vdb").Replace("'", "''") + "'"));
+		main.Show();
+		new Driver().Step<FormAdd>(f => Driver.Fill(f, "textEmail", "ann@x.org", "textFirstName", "Ann", "textLastName", "Lee", "textPassword", "pw", "textConfirm", "pw")).Run(main.browAddClick);
+		Assert.True(File.Exists(Path.Combine(dir, "pcsec1.vdb")));
+	}
+
+	[Fact]
 	public void EditSavesNamesAndEmailAndKeepsThePasswordUnlessOneIsTyped()
 	{
 		db.CreateUser("ann@x.org", "Ann", "Lee", "old");

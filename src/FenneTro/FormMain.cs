@@ -77,7 +77,7 @@ namespace FenneTro
 		/// Ends every user session on database db found through sp_who before that database is
 		/// removed. It opens conn if needed and leaves it open; the caller closes it. A failure
 		/// while listing or killing returns RET_WRONG_SP_WHO at once. A session that would not die
-		/// is only logged, so RET_SUCCESS can still come back with sessions left open.
+		/// is logged, the others are still killed, and RET_WRONG_SP_WHO comes back.
 		/// </summary>
 		public RetCode KillSessions( SqlConnection conn, string db )
 		{
@@ -163,6 +163,7 @@ namespace FenneTro
 					string strStatus = "KILL " + s.spid.ToString() + " WITH STATUSONLY";
 					SqlCommand cmdKill = new SqlCommand( str, conn );
 					bIsKilled = false;
+					killed = 0;
 					try
 					{
 						cmdKill.ExecuteNonQuery();
@@ -177,9 +178,7 @@ namespace FenneTro
 								cmdStatus.ExecuteNonQuery();
 								Thread.Sleep( 500 );
 								killed ++;
-								// The counter is shared across all sessions and never reset, so
-								// after 100 polls in total every later session gets at most one
-								// poll before the loop gives up and it is logged as not killed.
+								// Each session gets up to 100 polls before it is logged as not killed.
 								if ( 100 == killed ) break;
 							}
 							catch ( Exception )
@@ -197,6 +196,7 @@ namespace FenneTro
 					if ( ! bIsKilled )
 					{
 						Logger.Instance.Write( LogEventType.SingleError, "KillSessions: Can't kill session " + s.spid.ToString() + " for database " + db );
+						retCode = RetCode.RET_WRONG_SP_WHO;
 						continue;
 					}
 					else
@@ -1256,7 +1256,7 @@ namespace FenneTro
 
 			Cursor.Current = Cursors.WaitCursor;
 			{
-				FormWebBrowser frm	= new FormWebBrowser( sHost + "?EMail=" + sEmail );
+				FormWebBrowser frm	= new FormWebBrowser( sHost + "?EMail=" + Uri.EscapeDataString( sEmail ) );
 				frm.EMail			= sEmail;
 				frm.User			= sFirstName + " " + sLastName;
 				Cursor.Current		= Cursors.Default;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 
 namespace FenneTro
@@ -45,8 +46,8 @@ namespace FenneTro
 
 			foreach(XmlNode node in appSettingsNode)
 			{
-				// A child with attributes but no "key" attribute makes this throw.
-				if((node.Attributes != null) && (node.Attributes["key"].Value == strKey))
+				// Children with no "key" attribute, such as a clear element, are skipped.
+				if((node.Attributes != null) && (node.Attributes["key"] != null) && (node.Attributes["key"].Value == strKey))
 					return true;
 			}
 			
@@ -63,14 +64,19 @@ namespace FenneTro
             {
                 // Update the value of the existing key
                 UpdateKey(strKey, strValue);
-                // UpdateKey does not save, so this path changes the file only in memory.
+                // UpdateKey does not save, so the file is saved here as on the new-key path.
+                saveToConfig();
                 return;
             }
 
+            // An appSettings node that is missing is created, so the first key has a place.
+            if(appSettingsNode == null)
+                appSettingsNode = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("appSettings"));
+
             // Create the "key/value" pair
-            XmlNode newKeyNode = appSettingsNode.FirstChild.Clone();
-            newKeyNode.Attributes["key"].Value = strKey;
-            newKeyNode.Attributes["value"].Value = strValue;
+            XmlElement newKeyNode = xmlDoc.CreateElement("add");
+            newKeyNode.SetAttribute("key", strKey);
+            newKeyNode.SetAttribute("value", strValue);
 
             // Add the "key/value" pair to the list
             appSettingsNode.AppendChild(newKeyNode);
@@ -96,11 +102,11 @@ namespace FenneTro
 
 			XmlNode appSettingsNode = xmlDoc.SelectSingleNode("configuration/appSettings");
 
-			// Removing a node while enumerating its parent can end the loop early; only one match
-			// per call is certain.
-			foreach(XmlNode node in appSettingsNode)
+			// The children are copied first, as removing a node while enumerating its parent would
+			// end the loop early; every entry with this key is removed.
+			foreach(XmlNode node in appSettingsNode.ChildNodes.Cast<XmlNode>().ToList())
 			{
-				if((node.Attributes != null) && (node.Attributes["key"].Value == strKey))
+				if((node.Attributes != null) && (node.Attributes["key"] != null) && (node.Attributes["key"].Value == strKey))
 					appSettingsNode.RemoveChild(node);
 			}
 		}
@@ -123,7 +129,7 @@ namespace FenneTro
 			foreach(XmlNode node in appSettingsNode)
 			{
 				// If the key is found...
-				if((node.Attributes != null) && (node.Attributes["key"].Value == strKey))
+				if((node.Attributes != null) && (node.Attributes["key"] != null) && (node.Attributes["key"].Value == strKey))
 				{
 					// Every entry with this key is updated, not just the first.
 					node.Attributes["value"].Value = newValue; // Update the value
@@ -145,14 +151,13 @@ namespace FenneTro
 
 		public string GetValue(string strKey)
 		{
-			foreach(XmlNode node in xmlDoc.SelectSingleNode("configuration/appSettings"))
+			foreach(XmlNode node in xmlDoc.SelectNodes("configuration/appSettings/*"))
 			{
-				if((node.Attributes != null) && (node.Attributes["key"].Value == strKey))
+				if((node.Attributes != null) && (node.Attributes["key"] != null) && (node.Attributes["key"].Value == strKey))
 					return node.Attributes["value"].Value;
 			}
 
-			// A missing key and an empty value both return an empty string; a missing appSettings
-			// node throws here instead.
+			// A missing key, a missing appSettings node and an empty value all return an empty string.
 			return string.Empty;
 		}
 		#endregion
