@@ -264,7 +264,7 @@ internal class SQLEngine : IDbEngine
             }
         }
 
-        return (nCount <= 0) ? false : true;
+        return nCount > 0;
     }
 
     public string GetConnection()
@@ -295,7 +295,7 @@ internal class SQLEngine : IDbEngine
                 using (SqlCommand cmdCheck = new SqlCommand("SELECT COUNT(*) FROM UserTable WHERE Email = @pEmail", Conn))
                 {
                     cmdCheck.Parameters.AddWithValue("@pEmail", email);
-                    lReturn = Convert.ToInt64(cmdCheck.ExecuteScalar().ToString());
+                    lReturn = Convert.ToInt64(cmdCheck.ExecuteScalar());
                 }
 
                 if (lReturn > 0)
@@ -320,7 +320,7 @@ internal class SQLEngine : IDbEngine
                 // GET USER ID
                 using (SqlCommand cmdId = new SqlCommand("SELECT @@IDENTITY", Conn))
                 {
-                    nUserID = Convert.ToInt64(cmdId.ExecuteScalar().ToString());
+                    nUserID = Convert.ToInt64(cmdId.ExecuteScalar());
                 }
 
                 // THEN ADD USER DATABASE

@@ -413,7 +413,7 @@ internal class VistaEngine : IDbEngine
             }
         }
 
-        return (nCount <= 0) ? false : true;
+        return nCount > 0;
     }
 
     public string GetConnection()
@@ -447,8 +447,7 @@ internal class VistaEngine : IDbEngine
                 using (VistaDBCommand cmdCheck = new VistaDBCommand(qCheck, Conn))
                 {
                     cmdCheck.Parameters.Add(new VistaDBParameter("@pEmail", email));
-                    string strResult = cmdCheck.ExecuteScalar().ToString();
-                    lReturn = Convert.ToInt64(strResult);
+                    lReturn = Convert.ToInt64(cmdCheck.ExecuteScalar());
                 }
 
                 // Any existing row with this email blocks creation, and nothing is inserted.
@@ -476,8 +475,7 @@ internal class VistaEngine : IDbEngine
                 // GET USER ID
                 using (VistaDBCommand cmdId = new VistaDBCommand("SELECT @@IDENTITY", Conn))
                 {
-                    string strResult = cmdId.ExecuteScalar().ToString();
-                    nUserID = Convert.ToInt64(strResult);
+                    nUserID = Convert.ToInt64(cmdId.ExecuteScalar());
                 }
 
                 // THEN ADD USER DATABASE
@@ -613,8 +611,7 @@ internal class VistaEngine : IDbEngine
                 // both insert.
                 using (VistaDBCommand cmd = new VistaDBCommand("SELECT COUNT(*) FROM Parameters WHERE [Name] = 'Hash'", Conn))
                 {
-                    string strResult = cmd.ExecuteScalar().ToString();
-                    long lResult = Convert.ToInt64(strResult);
+                    long lResult = Convert.ToInt64(cmd.ExecuteScalar());
 
                     if (lResult == 0)
                     {
@@ -636,8 +633,7 @@ internal class VistaEngine : IDbEngine
 
                 using (VistaDBCommand cmd = new VistaDBCommand("SELECT COUNT(*) FROM Parameters WHERE [Name] = 'Hint'", Conn))
                 {
-                    string strResult = cmd.ExecuteScalar().ToString();
-                    long lResult = Convert.ToInt64(strResult);
+                    long lResult = Convert.ToInt64(cmd.ExecuteScalar());
 
                     if (lResult == 0)
                     {
