@@ -91,7 +91,6 @@ namespace FenneTro
 			int own = -1;
 			try
 			{
-				own = -1;
 				SqlCommand com1 = new SqlCommand("select @@spid", conn );
 				SqlCommand cmdSetMaster = new SqlCommand("use master", conn );
 				try
@@ -130,11 +129,11 @@ namespace FenneTro
 						// never match.
 						switch ( tmp.cmd.Trim().ToUpper() )
 						{
-							case "CHECKPOINT SLEEP":; break;
-							case "LAZY WRITER":; break;
-							case "LOCK MONITOR":; break;
-							case "SIGNAL HANDLER":; break;
-							case " KILLED/ROLLBACK":; break;
+							case "CHECKPOINT SLEEP": break;
+							case "LAZY WRITER": break;
+							case "LOCK MONITOR": break;
+							case "SIGNAL HANDLER": break;
+							case " KILLED/ROLLBACK": break;
 							default:
 							// The method's own session is excluded so it does not kill itself, and
 							// the database name match ignores case and surrounding spaces.
@@ -160,7 +159,6 @@ namespace FenneTro
 				foreach ( DBSession s in arSessions )
 				{
 					string str = "KILL " + s.spid.ToString();
-					string strStatus = "KILL " + s.spid.ToString() + " WITH STATUSONLY";
 					SqlCommand cmdKill = new SqlCommand( str, conn );
 					bIsKilled = false;
 					killed = 0;
@@ -168,8 +166,7 @@ namespace FenneTro
 					{
 						cmdKill.ExecuteNonQuery();
 						// Each pass re-runs the same KILL on the spid; success is only recorded
-						// when that call throws, which is taken to mean the session is gone. The
-						// status-only text built above is never executed.
+						// when that call throws, which is taken to mean the session is gone.
 						while ( true )
 						{
 							SqlCommand cmdStatus = new SqlCommand( str, conn );
@@ -1145,9 +1142,6 @@ namespace FenneTro
 			foreach( ListViewItem l in listView1.SelectedItems )
 			{
 				iSelUID       = Convert.ToInt64( l.SubItems[0].Text );
-        string sEmail = l.SubItems[1].Text;
-        string sFirstName = l.SubItems[2].Text;
-        string sLastName = l.SubItems[3].Text;
 				iSelCnt ++;
 			}
 			if ( iSelCnt == 0 )
